@@ -13,17 +13,12 @@ namespace Oblelix{
             locking_id = -1;
         }
         /// <summary>
-        /// This is a plain check-then-set with no atomic operation, and Unlock clears it whichever
+        /// The check and the set are one atomic step, and Unlock clears it whichever
         /// thread calls.
         /// </summary>
         public bool Lock(){
             int id = Thread.CurrentThread.ManagedThreadId;
-            if (locking_id == -1){
-                locking_id = id;
-                return true;
-            }else{
-                return false;
-            }
+            return Interlocked.CompareExchange(ref locking_id, id, -1) == -1;
         }
         public void Unlock() { locking_id = -1; }
         public void SendMessage(string s){

@@ -1,6 +1,9 @@
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Oblelix;
 using Xunit;
 
@@ -48,5 +51,30 @@ public class HDLCCommTests{
         Assert.False(comm.Lock());
         comm.Unlock();
         Assert.True(comm.Lock());
+    }
+
+    [Fact]
+    public async Task TwoThreadsNeverBothGetTheLock(){
+        var comm = new HDLCComm(Pair().Item1);
+        var got = new bool[2];
+        int both = 0;
+        long start = 0;
+        using var barrier = new Barrier(2, _ => {
+            if (got[0] && got[1]) both++;
+            got[0] = got[1] = false;
+            comm.Unlock();
+            // Both threads wait for the same instant, 20 microseconds on, so their Lock calls meet.
+            start = Stopwatch.GetTimestamp() + Stopwatch.Frequency / 50000;
+        });
+        void Run(int i){
+            for (int round = 0; round < 20000; round++){
+                barrier.SignalAndWait();
+                while (Stopwatch.GetTimestamp() < start) { }
+                got[i] = comm.Lock();
+            }
+            barrier.SignalAndWait();
+        }
+        await Task.WhenAll(Task.Run(() => Run(0)), Task.Run(() => Run(1)));
+        Assert.Equal(0, both);
     }
 }
