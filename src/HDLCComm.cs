@@ -13,14 +13,14 @@ namespace Oblelix{
             locking_id = -1;
         }
         /// <summary>
-        /// The check and the set are one atomic step, and Unlock clears it whichever
-        /// thread calls.
+        /// The check and the set are one atomic step, and Unlock clears it only for the
+        /// thread that holds it.
         /// </summary>
         public bool Lock(){
             int id = Thread.CurrentThread.ManagedThreadId;
             return Interlocked.CompareExchange(ref locking_id, id, -1) == -1;
         }
-        public void Unlock() { locking_id = -1; }
+        public void Unlock() { Interlocked.CompareExchange(ref locking_id, -1, Thread.CurrentThread.ManagedThreadId); }
         public void SendMessage(string s){
             SendMessage(System.Text.Encoding.ASCII.GetBytes(s));
         }

@@ -45,9 +45,12 @@ public class HDLCCommTests{
     }
 
     [Fact]
-    public void LockIsRefusedUntilUnlock(){
+    public void LockIsRefusedUntilUnlockByItsHolder(){
         var comm = new HDLCComm(Pair().Item1);
         Assert.True(comm.Lock());
+        var other = new Thread(comm.Unlock);
+        other.Start();
+        other.Join();
         Assert.False(comm.Lock());
         comm.Unlock();
         Assert.True(comm.Lock());
@@ -62,12 +65,13 @@ public class HDLCCommTests{
         using var barrier = new Barrier(2, _ => {
             if (got[0] && got[1]) both++;
             got[0] = got[1] = false;
-            comm.Unlock();
             // Both threads wait for the same instant, 20 microseconds on, so their Lock calls meet.
             start = Stopwatch.GetTimestamp() + Stopwatch.Frequency / 50000;
         });
         void Run(int i){
             for (int round = 0; round < 20000; round++){
+                barrier.SignalAndWait();
+                comm.Unlock();
                 barrier.SignalAndWait();
                 while (Stopwatch.GetTimestamp() < start) { }
                 got[i] = comm.Lock();
