@@ -46,7 +46,7 @@ namespace Oblelix{
             ms.WriteByte(0x7E);
             ms.Position=0;
             byte[] dta = new byte[ms.Length];
-            ms.Read(dta,0,checked((int)ms.Length));
+            ms.Read(dta,0,dta.Length);
             tcpc.GetStream().Write(dta,0,dta.Length);
         }
         /// <summary>
