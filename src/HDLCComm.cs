@@ -22,7 +22,7 @@ namespace Oblelix{
         }
         public void Unlock() { Interlocked.CompareExchange(ref locking_id, -1, Thread.CurrentThread.ManagedThreadId); }
         public void SendMessage(string s){
-            SendMessage(System.Text.Encoding.ASCII.GetBytes(s));
+            SendMessage(Encoding.ASCII.GetBytes(s));
         }
         public void SendMessage(byte[] b){
             MemoryStream ms = new MemoryStream();
